@@ -399,9 +399,9 @@ internal sealed class MainWindow : Form
         {
             "status" => new RemoteResponse(true, $"{Environment.MachineName} | Engine {(engine == null ? "stopped" : "running")} | DL {FormatRate(latestRates.Values.Sum(x => x.Down))} | UL {FormatRate(latestRates.Values.Sum(x => x.Up))} | Blocked {engine?.BlockedPackets ?? 0} | Rules {advanced.Rules.Count}"),
             "rules" => new RemoteResponse(true, "Rules loaded.", Rules: advanced.Rules.ToList()),
-            "connections" => new RemoteResponse(true, "Observed connections (latest 500)", ObservedConnections: engine?.ConnectionTraffic(500) ?? Array.Empty<ConnectionTraffic>()),
+            "connections" => new RemoteResponse(true, "Observed connections (latest 500)", Connections: engine?.ConnectionTraffic(500) ?? Array.Empty<ConnectionTraffic>()),
             "history" => QueryHistory(),
-            "statistics" => new RemoteResponse(true, "Daily totals", Stats: journal.Statistics(DateTime.Today.AddDays(1 - Math.Clamp(request.Days,1,365)), DateTime.Today.AddDays(1)).Take(1000).ToArray()),
+            "statistics" => new RemoteResponse(true, "Daily totals", Statistics: journal.Statistics(DateTime.Today.AddDays(1 - Math.Clamp(request.Days,1,365)), DateTime.Today.AddDays(1)).Take(1000).ToArray()),
             "replace" => ApplyRemote(),
             "start" => ApplyRemote(),
             "stop" => ApplyRemote(),

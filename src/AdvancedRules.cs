@@ -2,8 +2,8 @@
  * Picks one decision per connection from scheduled network rules and per-path basic limits, and
  * keeps the rule list and per-period quota usage in JSON files. Policy sorts and validates the
  * rules once, then works out which of them are active at most once per wall-clock minute. Decide
- * first takes the first matching application-scope rule, or the basic rate, and then layers
- * narrower connection- and process-scoped rules on top. AdvancedStore and QuotaLedger save through
+ * first takes the first matching filter rule (scope Both), or the basic rate, and then layers the
+ * tree's application-, process- and connection-scoped rules on top. AdvancedStore and QuotaLedger save through
  * AppData. QuotaLedger locks its usage dictionary for every read, charge and save.
  */
 using System.Net;
@@ -68,13 +68,13 @@ internal sealed class Policy
         foreach(var entry in active)
         {
             NetworkRule r=entry.Rule;
-            // Only non-application scopes are checked here, and they need an exact path match: "*"
-            // is not a wildcard.
-            if(r.Scope==TrafficScope.Application||!string.Equals(path,r.Application,StringComparison.OrdinalIgnoreCase))continue;
+            // Only the tree scopes (application, process, connection) are checked here, and they
+            // need an exact path match: "*" is not a wildcard.
+            if(r.Scope==TrafficScope.Both||!string.Equals(path,r.Application,StringComparison.OrdinalIgnoreCase))continue;
             if(r.Direction==RuleDirection.Download&&outbound||r.Direction==RuleDirection.Upload&&!outbound)continue;
             // Process-scoped rules match only when both the PID and the start ticks match, so a
             // new process that reuses the PID does not match.
-            bool protected0=r.Scope is TrafficScope.Process or TrafficScope.ProcessNamespace;
+            bool protected0=r.Scope is TrafficScope.Process or TrafficScope.Connection;
             bool sameProcess=identity!=null&&identity.Pid==r.ProcessId&&identity.StartTicks==r.ProcessStartTicks;
             if(protected0&&!sameProcess)continue;
             if(r.Scope==TrafficScope.Connection)
@@ -105,10 +105,10 @@ internal sealed class Policy
     private PolicyDecision DecideLegacy(string? path,ConnectionKey key,bool outbound,DateTime now,ProcessIdentity? identity){
         RefreshActive(now);
         // A "*" application matches any path, including null.
-        foreach(var entry in active){var r=entry.Rule;if(r.Scope!=TrafficScope.Application)continue;if(r.Application!="*"&&!string.Equals(path,r.Application,StringComparison.OrdinalIgnoreCase))continue;
+        foreach(var entry in active){var r=entry.Rule;if(r.Scope!=TrafficScope.Both)continue;if(r.Application!="*"&&!string.Equals(path,r.Application,StringComparison.OrdinalIgnoreCase))continue;
         if(r.Protocol==RuleProtocol.TCP&&key.Protocol!=6)continue;
         if(r.Protocol==RuleProtocol.UDP&&key.Protocol!=17)continue;
-            if(r is{Direction:RuleDirection.Download,Scope:TrafficScope.Application}&&outbound)continue;if(r.Direction==RuleDirection.Upload&&!outbound)continue;
+            if(r is{Direction:RuleDirection.Download,Scope:TrafficScope.Both}&&outbound)continue;if(r.Direction==RuleDirection.Upload&&!outbound)continue;
             // A port of 0 matches any port.
             if(r.RemotePort!=0&&r.RemotePort!=key.Remote.Port)continue;
             if(!entry.Remote.Contains(key.Remote.Address))continue;if(r.LocalPort!=0&&r.LocalPort!=key.Local.Port)continue;if(!entry.Local.Contains(key.Local.Address))continue;
@@ -185,10 +185,10 @@ internal sealed class QuotaLedger
     /// </summary>
     public bool WouldExceed(NetworkRule rule,DateTime now,int bytes)=>Used(rule,now)>rule.QuotaBytes-bytes;
     /// <summary>
-    /// Only Throttle refuses a charge that would go over quota; other actions record the overrun.
+    /// Only Block refuses a charge that would go over quota; Throttle and Notify record the overrun.
     /// Sums past long.MaxValue are refused.
     /// </summary>
-    public bool TryCharge(NetworkRule rule,DateTime now,int bytes){lock(gate){string k=Key(rule,now);long u=usage.GetValueOrDefault(k);if(rule.QuotaAction==QuotaAction.Throttle&&u>rule.QuotaBytes-bytes)return false;if(u>long.MaxValue-bytes)return false;usage[k]=u+bytes;return true;}}
+    public bool TryCharge(NetworkRule rule,DateTime now,int bytes){lock(gate){string k=Key(rule,now);long u=usage.GetValueOrDefault(k);if(rule.QuotaAction==QuotaAction.Block&&u>rule.QuotaBytes-bytes)return false;if(u>long.MaxValue-bytes)return false;usage[k]=u+bytes;return true;}}
     /// <summary>
     /// Usage never goes below 0.
     /// </summary>

@@ -308,7 +308,7 @@ internal sealed class TrafficNode {
         if (r.Scope == TrafficScope.Process) return true;
         // A connection rule must equal every endpoint field; addresses are compared as exact
         // strings.
-        return Connection is { } c && r.Protocol == (c.Protocol == 6 ? RuleProtocol.Tcp : RuleProtocol.Udp) && r.LocalAddress == c.LocalAddress
+        return Connection is { } c && r.Protocol == (c.Protocol == 6 ? RuleProtocol.TCP : RuleProtocol.UDP) && r.LocalAddress == c.LocalAddress
             && r.LocalPort == c.LocalPort && r.RemoteAddress == c.RemoteAddress && r.RemotePort == c.RemotePort;
     }
     public NetworkRule Draft(RuleAction action) {
@@ -317,7 +317,7 @@ internal sealed class TrafficNode {
         // is Any, addresses are "*" and ports 0.
         rule.ProcessId = Level > 0 ? Owner.Pid : 0;
         rule.ProcessStartTicks = Level > 0 ? Owner.StartTicks : 0;
-        rule.Protocol = Connection is { } c ? (c.Protocol == 6 ? RuleProtocol.Tcp : RuleProtocol.Udp) : RuleProtocol.Any;
+        rule.Protocol = Connection is { } c ? (c.Protocol == 6 ? RuleProtocol.TCP : RuleProtocol.UDP) : RuleProtocol.Any;
         rule.LocalAddress = Connection?.LocalAddress ?? "*"; rule.LocalPort = Connection?.LocalPort ?? 0;
         rule.RemoteAddress = Connection?.RemoteAddress ?? "*"; rule.RemotePort = Connection?.RemotePort ?? 0;
         return rule;

@@ -43,7 +43,7 @@ internal sealed class DomainResolver : IDisposable
     readonly SemaphoreSlim changed = new(0, 1);
     string[] domains = [];
     Dictionary<string, HashSet<IPAddress>> addresses = new(StringComparer.OrdinalIgnoreCase);
-    public long Version => Interlocked.Read(in version);
+    public long Version => Interlocked.Read(ref version);
     public DomainResolver() => worker = Task.Run(Loop);
     static string Normalize(string host) => host.TrimEnd('.').ToLowerInvariant();
     public void SetDomains(IEnumerable<NetworkRule> rules)
@@ -58,7 +58,7 @@ internal sealed class DomainResolver : IDisposable
     /// The host is normalized the same way the loop stored it, so a lookup ignores case and a
     /// trailing dot.
     /// </summary>
-    public bool Matches(string host, IPAddress address) => Volatile.Read(in addresses).TryGetValue(Normalize(host), out HashSet<IPAddress>? set) && set.Contains(PacketParser.Normalize(address));
+    public bool Matches(string host, IPAddress address) => Volatile.Read(ref addresses).TryGetValue(Normalize(host), out HashSet<IPAddress>? set) && set.Contains(PacketParser.Normalize(address));
     async Task Loop()
     {
         while (!stop.IsCancellationRequested)
@@ -69,14 +69,14 @@ internal sealed class DomainResolver : IDisposable
                 // Up to eight lookups run at once, each capped at four seconds. A host whose
                 // lookup fails is absent from the new map and matches nothing until a later pass
                 // succeeds.
-                await Parallel.ForEachAsync(Volatile.Read(in domains), new ParallelOptions { MaxDegreeOfParallelism = 8, CancellationToken = stop.Token }, async (host, ct) =>
+                await Parallel.ForEachAsync(Volatile.Read(ref domains), new ParallelOptions { MaxDegreeOfParallelism = 8, CancellationToken = stop.Token }, async (host, ct) =>
                 {
                     using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
                     timeout.CancelAfter(TimeSpan.FromSeconds(4));
                     try { next[host] = (await Dns.GetHostAddressesAsync(host, timeout.Token)).Select(PacketParser.Normalize).ToHashSet(); }
                     catch (Exception x) when (x is SocketException or OperationCanceledException or ArgumentException) { }
                 });
-                Dictionary<string, HashSet<IPAddress>> old = Volatile.Read(in addresses);
+                Dictionary<string, HashSet<IPAddress>> old = Volatile.Read(ref addresses);
                 if (old.Count != next.Count || next.Any(x => !old.TryGetValue(x.Key, out HashSet<IPAddress>? set) || !set.SetEquals(x.Value)))
                 {
                     Volatile.Write(ref addresses, new Dictionary<string, HashSet<IPAddress>>(next, StringComparer.OrdinalIgnoreCase));

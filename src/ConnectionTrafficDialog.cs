@@ -29,7 +29,7 @@ internal sealed class ConnectionTrafficDialog: Form
         Button(bar, "Chart selected connection", () => { var c=Selected(); if (c!=null){tracked=Key(c);chart.Clear();}});
         // Rows without a known application are skipped; protocol 6 becomes TCP and anything else
         // becomes UDP.
-        Button(bar, "Create connection rule", () => { var c=Selected(); if (c==null||c.Application=="(unknown)")return; edit(new NetworkRule{Name="Connection "+c.RemoteAddress,Application=c.Application,Protocol=c.Protocol==6?RuleProtocol.Tcp:RuleProtocol.Udp,LocalAddress=c.LocalAddress,LocalPort=c.LocalPort,RemoteAddress=c.RemoteAddress,RemotePort=c.RemotePort,Priority=10});});
+        Button(bar, "Create connection rule", () => { var c=Selected(); if (c==null||c.Application=="(unknown)")return; edit(new NetworkRule{Name="Connection "+c.RemoteAddress,Application=c.Application,Protocol=c.Protocol==6?RuleProtocol.TCP:RuleProtocol.UDP,LocalAddress=c.LocalAddress,LocalPort=c.LocalPort,RemoteAddress=c.RemoteAddress,RemotePort=c.RemotePort,Priority=10});});
         Button(bar, "GeoIP / reputation", () => { var c=Selected(); if(c!=null) using(var dialog=new NetworkToolsDialog(c.Application=="(unknown)"?null:c.Application,c.RemoteAddress)) dialog.ShowDialog(this); });
         foreach(var column in new[]{"Application","Protocol","Local","Remote","DL rate","UL rate","DL bytes","UL bytes","Dropped","Last seen"}) grid.Columns.Add(column,column);
         Controls.Add(grid);

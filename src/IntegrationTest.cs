@@ -174,11 +174,11 @@ internal static class IntegrationTest
         probeListener.Start();
         var port = ((IPEndPoint)probeListener.LocalEndpoint).Port;
         probeListener.Stop();
-        var viewer = Send(new ServiceRequest("remote-create", TokenName: "validation-viewer", Role: RemoteRole.Viewer));
-        var operatorIdentity = Send(new ServiceRequest("remote-create", TokenName: "validation-operator", Role: RemoteRole.Operator));
+        var viewer = Send(new ServiceRequest("remote-create", User: "validation-viewer", Role: RemoteRole.Viewer));
+        var operatorIdentity = Send(new ServiceRequest("remote-create", User: "validation-operator", Role: RemoteRole.Operator));
         Require(viewer.Ok && operatorIdentity.Ok && viewer.Token is not null && operatorIdentity.Token is not null, "Token creation failed.");
         // The returned fingerprint pins the service certificate for every Exchange call.
-        var remote = Send(new ServiceRequest("remote-start", Address: "127.0.0.1", Port: port, RequestedBindAddress: true));
+        var remote = Send(new ServiceRequest("remote-start", Address: "127.0.0.1", Port: port, Restore: true));
         Require(remote.Ok && remote.Fingerprint is not null, remote.Message);
         try
         {
@@ -207,15 +207,15 @@ internal static class IntegrationTest
             Require(persisted is not null && persisted.Basic.Single().DownloadKbps == 128, "Restart lost listener, certificate, token or rules.");
             log("SCM restart preserved remote TLS fingerprint, tokens and service rules");
             // After the viewer token is removed, a status call made with it must fail.
-            Require(Send(new ServiceRequest("remote-remove", Role: RemoteRole.Viewer, TokenName: "validation-viewer")).Ok && !Exchange(viewer.Token!, "status").Ok, "Token revocation failed.");
+            Require(Send(new ServiceRequest("remote-remove", Role: RemoteRole.Viewer, User: "validation-viewer")).Ok && !Exchange(viewer.Token!, "status").Ok, "Token revocation failed.");
             log("TLS roles, rules, history, statistics, capture restart and revocation passed");
         }
         finally
         {
             // Cleanup runs even after a failure, and its replies are ignored.
             Send(new ServiceRequest("remote-stop"));
-            Send(new ServiceRequest("remote-remove", Role: RemoteRole.Viewer, TokenName: "validation-viewer"));
-            Send(new ServiceRequest("remote-remove", Role: RemoteRole.Viewer, TokenName: "validation-operator"));
+            Send(new ServiceRequest("remote-remove", Role: RemoteRole.Viewer, User: "validation-viewer"));
+            Send(new ServiceRequest("remote-remove", Role: RemoteRole.Viewer, User: "validation-operator"));
         }
 
         // Exchange captures port and remote from above and blocks until the reply arrives.

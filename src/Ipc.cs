@@ -11,10 +11,10 @@ using System.Security.Principal;
 
 namespace ArusLimit;
 
-enum RuleProtocol { Any, Tcp, Udp }
+enum RuleProtocol { Any, TCP, UDP }
 enum RuleDirection { Both, Upload, Download }
-enum RuleAction { Limit, Block, Monitor, Priority }
-enum TrafficScope { Application, Hostname, Service, Process, Connection }
+enum RuleAction { Limit, Block, Allow, Priority, Ignore, Ask }
+enum TrafficScope { Both, Application, Process, Connection }
 enum QuotaPeriod { Daily, Weekly, Monthly }
 enum QuotaAction { Block, Notify, Throttle }
 
@@ -40,11 +40,11 @@ sealed record NetworkRule
     [System.ComponentModel.Description("Exact Windows service name; applies only when the owning PID hosts a single service. * = any.")] public string WindowsService { get; set; } = "*";
     public RuleAction Action { get; set; } = RuleAction.Limit;
     /// <summary>
-    /// Validate's hierarchy check uses the declaration order of TrafficScope, so Service, Process
-    /// and Connection are the scopes at or above Service and need a positive ProcessId and
-    /// ProcessStartTicks.
+    /// Both marks a filter rule of the Rules page; Application, Process and Connection are the
+    /// tree's levels. Validate's hierarchy check uses the declaration order of TrafficScope, so
+    /// Process and Connection need a positive ProcessId and ProcessStartTicks.
     /// </summary>
-    [System.ComponentModel.Browsable(false)] public TrafficScope Scope { get; set; } = TrafficScope.Application;
+    [System.ComponentModel.Browsable(false)] public TrafficScope Scope { get; set; } = TrafficScope.Both;
     [System.ComponentModel.Browsable(false)] public int ProcessId { get; set; } = 0;
     [System.ComponentModel.Browsable(false)] public long ProcessStartTicks { get; set; } = 0;
     [System.ComponentModel.DisplayName("Download rate"), System.ComponentModel.TypeConverter(typeof(RateUnitConverter))] public double DownloadKbps { get; set; } = 0;
@@ -78,12 +78,12 @@ sealed record NetworkRule
             !Enum.IsDefined(QuotaAction) || !LimitRule.ValidRate(QuotaThrottleKbps) ||
             (QuotaAction == QuotaAction.Throttle && QuotaThrottleKbps <= 0))
             throw new ArgumentException("Invalid rule: " + Name);
-        // Any scope other than Application needs a specific Application, cannot be Priority and
+        // Any tree scope needs a specific Application, cannot be Priority and
         // cannot carry a quota. Connection scope also needs a concrete protocol, both ports
         // nonzero, and literal addresses rather than * or a CIDR.
-        if (!Enum.IsDefined(Scope) || (Scope != TrafficScope.Application &&
+        if (!Enum.IsDefined(Scope) || (Scope != TrafficScope.Both &&
             (Application == "*" || Action is RuleAction.Priority || QuotaMiB > 0 ||
-             Scope >= TrafficScope.Service && (ProcessId <= 0 || ProcessStartTicks <= 0) ||
+             Scope >= TrafficScope.Process && (ProcessId <= 0 || ProcessStartTicks <= 0) ||
              Scope == TrafficScope.Connection && (Protocol == RuleProtocol.Any || LocalPort == 0 ||
                 RemotePort == 0 || !System.Net.IPAddress.TryParse(LocalAddress, out _) ||
                 !System.Net.IPAddress.TryParse(RemoteAddress, out _)))))

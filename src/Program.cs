@@ -45,7 +45,7 @@ internal sealed class FlowOwners : IDisposable
             Divert.WINDIVERT_LAYER_FLOW, 0, Divert.WINDIVERT_FLAG_SNIFF | Divert.WINDIVERT_FLAG_RECV_ONLY);
         // Both 0 and -1 count as a failed open. The handle is reset to 0 so Dispose skips shutdown
         // and close, and Error keeps the Win32 error code.
-        if (handle == 0 || handle == new nint(-1))
+        if (handle == 0 || handle == -1)
         {
             Error = "WFP flow observation unavailable: " + Marshal.GetLastWin32Error();
             handle = 0;

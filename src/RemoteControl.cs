@@ -14,7 +14,7 @@ using System.Text.Json.Serialization;
 
 namespace ArusLimit;
 
-public enum RemoteRole { ReadOnly, Operator }
+public enum RemoteRole { Viewer, Operator }
 internal sealed record RemoteUser(string Name, RemoteRole Role, string Hash);
 
 /// <summary>Service-owned remote users with hashed tokens. Only operators may change routing.</summary>

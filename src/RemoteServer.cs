@@ -32,7 +32,7 @@ internal sealed class RemoteServer : IDisposable
     /// Uppercase hex of the certificate's SHA-256 hash, which Send compares with the hash the
     /// server presents; a regenerated certificate changes this value.
     /// </summary>
-    public string Fingerprint => Convert.ToHexString(cert.GetCertHash(HashAlgorithmName.SHA256));
+    public string Fingerprint => Convert.ToHexString(SHA256.HashData(cert.GetRawCertData()));
 
     /// <summary>
     /// Reads the port actually bound, so a port of 0 reports the one the system chose.
@@ -76,10 +76,7 @@ internal sealed class RemoteServer : IDisposable
             stored.Dispose();
         }
 
-        using RSA key = RSA.Create(2048);
-        CertificateRequest request = new("CN=ArusLimit Remote", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        using X509Certificate2 generated = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddYears(1));
-        byte[] pfx = generated.Export(X509ContentType.Pfx);
+        byte[] pfx = SelfSigned("CN=ArusLimit Remote", DateTime.UtcNow.AddMinutes(-5), DateTime.UtcNow.AddYears(1));
         if (file is not null)
         {
             // Writing a temporary file and then moving it over the target keeps a failed write
@@ -89,6 +86,32 @@ internal sealed class RemoteServer : IDisposable
         }
 
         return new X509Certificate2(pfx, (string?)null, file is null ? X509KeyStorageFlags.DefaultKeySet : X509KeyStorageFlags.MachineKeySet);
+    }
+
+    /// <summary>
+    /// A 2048-bit RSA key and a self-signed SHA-256 certificate for it, exported as PKCS#12
+    /// without a password.
+    /// </summary>
+    private static byte[] SelfSigned(string subject, DateTime notBefore, DateTime notAfter)
+    {
+        var random = new Org.BouncyCastle.Security.SecureRandom();
+        var keys = new Org.BouncyCastle.Crypto.Generators.RsaKeyPairGenerator();
+        keys.Init(new Org.BouncyCastle.Crypto.KeyGenerationParameters(random, 2048));
+        var pair = keys.GenerateKeyPair();
+        var name = new Org.BouncyCastle.Asn1.X509.X509Name(subject);
+        var generator = new Org.BouncyCastle.X509.X509V3CertificateGenerator();
+        generator.SetSerialNumber(Org.BouncyCastle.Math.BigInteger.ProbablePrime(120, random));
+        generator.SetIssuerDN(name);
+        generator.SetSubjectDN(name);
+        generator.SetNotBefore(notBefore);
+        generator.SetNotAfter(notAfter);
+        generator.SetPublicKey(pair.Public);
+        var certificate = generator.Generate(new Org.BouncyCastle.Crypto.Operators.Asn1SignatureFactory("SHA256WITHRSA", pair.Private, random));
+        var store = new Org.BouncyCastle.Pkcs.Pkcs12StoreBuilder().Build();
+        store.SetKeyEntry("ArusLimit Remote", new Org.BouncyCastle.Pkcs.AsymmetricKeyEntry(pair.Private), [new Org.BouncyCastle.Pkcs.X509CertificateEntry(certificate)]);
+        using var output = new MemoryStream();
+        store.Save(output, [], random);
+        return output.ToArray();
     }
 
     private async Task AcceptLoop()

@@ -66,7 +66,7 @@ internal static class RemoteWire
         using CancellationTokenSource timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
         using TcpClient client = new TcpClient();
         await client.ConnectAsync(host, port, timeout.Token);
-        using SslStream ssl = new SslStream(client.GetStream(), false, (_, certificate, __, ___) => certificate is not null && CryptographicOperations.FixedTimeEquals(expected, certificate.GetCertHash(HashAlgorithmName.SHA256)));
+        using SslStream ssl = new SslStream(client.GetStream(), false, (_, certificate, __, ___) => certificate is not null && CryptographicOperations.FixedTimeEquals(expected, SHA256.HashData(certificate.GetRawCertData())));
         await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions()
         {
             TargetHost = host,

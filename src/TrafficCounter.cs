@@ -13,5 +13,5 @@ internal sealed class TrafficCounter
         else System.Threading.Interlocked.Add(ref down, bytes);
     }
     public void Drop() => System.Threading.Interlocked.Increment(ref dropped);
-    public (long Download, long Upload, long Dropped) Read() => (System.Threading.Interlocked.Read(in down), System.Threading.Interlocked.Read(in up), System.Threading.Interlocked.Read(in dropped));
+    public (long Download, long Upload, long Dropped) Read() => (System.Threading.Interlocked.Read(ref down), System.Threading.Interlocked.Read(ref up), System.Threading.Interlocked.Read(ref dropped));
 }

@@ -42,15 +42,15 @@ sealed class TrafficTree
         foreach(var proc in procs.Values) { proc.Count=proc.Children.Count(c=>c.Active&&c.Connection is {RemotePort:>0}); proc.Active=proc.Count>0||proc.DownRate>0||proc.UpRate>0; proc.State=proc.Running?"Running":"Exited / recent"; }
         foreach(var app in snapshot.Applications)
         {
-            var n=App(app.Key,apps); n.Download=app.Value.down;n.Upload=app.Value.up;n.Dropped=app.Value.dropped;
-            var old=applicationPrevious.GetValueOrDefault(app.Key); (n.DownRate,n.UpRate)=Rates(app.Value.down,app.Value.up,old,seconds);
+            var n=App(app.Key,apps); n.Download=app.Value.Download;n.Upload=app.Value.Upload;n.Dropped=app.Value.Dropped;
+            var old=applicationPrevious.GetValueOrDefault(app.Key); (n.DownRate,n.UpRate)=Rates(app.Value.Download,app.Value.Upload,old,seconds);
         }
         foreach(var app in apps.Values) { app.Count=app.Children.Count(p=>p.Running); app.Active=app.Children.Any(p=>p.Active)||app.DownRate>0||app.UpRate>0; app.State=app.Count>0?"Running":"Inactive"; }
         Roots=[..apps.Values];
         processPrevious.Clear(); connectionPrevious.Clear(); applicationPrevious.Clear();
         foreach(var p in snapshot.Processes) processPrevious[p.Key]=(p.Download,p.Upload);
         foreach(var p in snapshot.Connections) connectionPrevious[p.Key]=(p.Download,p.Upload);
-        foreach(var app in snapshot.Applications) applicationPrevious[app.Key]=(app.Value.down,app.Value.up);
+        foreach(var app in snapshot.Applications) applicationPrevious[app.Key]=(app.Value.Download,app.Value.Upload);
         lastSample=measured?now:0;
     }
     public static ProcessIdentity[] RunningProcesses()

@@ -1,5 +1,6 @@
 /*
- * Sets up visual styles, GDI+ text rendering and system-aware DPI for Windows Forms.
+ * Sets up visual styles and GDI+ text rendering for Windows Forms; system-aware DPI is set in
+ * App.config, where .NET Framework reads it.
  */
 using System.Windows.Forms;
 
@@ -9,6 +10,5 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
     }
 }
