@@ -238,6 +238,10 @@ internal static class ServiceOwners
     }
 }
 
+/// <summary>
+/// kernel32 is named without ".dll": Mono's own configuration maps "kernel32.dll" into the runtime,
+/// and Windows appends the extension itself.
+/// </summary>
 internal static class Native
 {
     public const int AF_INET = 2, AF_INET6 = 23, TCP_TABLE_OWNER_PID_ALL = 5, UDP_TABLE_OWNER_PID = 1;
@@ -250,11 +254,11 @@ internal static class Native
     public static extern uint GetExtendedTcpTable(IntPtr table, ref int size, bool order, int family, int tableClass, int reserved);
     [DllImport("iphlpapi.dll")]
     public static extern uint GetExtendedUdpTable(IntPtr table, ref int size, bool order, int family, int tableClass, int reserved);
-    [DllImport("kernel32.dll", SetLastError = true)]
+    [DllImport("kernel32", SetLastError = true)]
     public static extern IntPtr OpenProcess(uint access, bool inherit, int pid);
-    [DllImport("kernel32.dll")]
+    [DllImport("kernel32")]
     public static extern bool CloseHandle(IntPtr handle);
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+    [DllImport("kernel32", CharSet = CharSet.Unicode)]
     public static extern int GetPackageFamilyName(IntPtr process, ref uint length, StringBuilder name);
     [DllImport("advapi32.dll", SetLastError = true)]
     public static extern bool OpenProcessToken(IntPtr process, uint access, out IntPtr token);
