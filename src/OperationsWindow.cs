@@ -239,6 +239,7 @@ internal sealed class OperationsWindow : Form
             ForeColor = UiText,
             SelectionBackColor = UiSelection,
             SelectionForeColor = Color.White,
+            Font = new Font("Segoe UI", 10F),
             Padding = new Padding(4, 0, 4, 0)
         };
         grid.AlternatingRowsDefaultCellStyle.BackColor = Color.FromArgb(30, 40, 54);
