@@ -112,10 +112,13 @@ internal sealed class OwnerSnapshot
         }
     }
 
-    /// <summary>Null when the process has exited or is closed to this account.</summary>
+    /// <summary>
+    /// Null when the process has exited, is closed to this account or has no executable file (a
+    /// kernel thread reports only its name).
+    /// </summary>
     public static string? ProcessPath(int pid)
     {
-        try { using var process = Process.GetProcessById(pid); return process.MainModule?.FileName; }
+        try { using var process = Process.GetProcessById(pid); return process.MainModule?.FileName is { } file && Path.IsPathRooted(file) ? file : null; }
         catch { return null; }
     }
 
