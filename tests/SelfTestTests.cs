@@ -58,6 +58,7 @@ public sealed class SelfTestTests : IClassFixture<SelfTestReport>
     [InlineData("SQLite concurrent capture and flushing")]
     [InlineData("Connection counters and expiry")]
     [InlineData("VirusTotal hash-only request and response handling")]
+    [InlineData("Background host rule validation and persistence")]
     [InlineData("Rate input keeps 1 bit/s while switching units")]
     public void CheckPasses(string name)
     {
