@@ -27,4 +27,14 @@ public sealed class OwnerTests
         }
         finally { listener.Stop(); }
     }
+
+    [Fact]
+    public void IdentityOfAProcessCarriesItsAccountAndStartButNoPackage()
+    {
+        using var self = System.Diagnostics.Process.GetCurrentProcess();
+        var identity = ProcessIdentity.Read(self.Id, self.MainModule!.FileName);
+        Assert.Matches(@"^S-1-22-1-\d+$", identity.UserSid);
+        Assert.Null(identity.PackageFamily);
+        Assert.Equal(self.StartTime.Ticks, identity.StartTicks);
+    }
 }
