@@ -137,17 +137,9 @@ internal sealed class BackgroundHost : IDisposable
 
     /// <summary>The remote commands that reach the service, answered by the same handlers as the pipe.</summary>
     private Task<RemoteResponse> HandleRemote(RemoteRequest request) => Task.Run(() =>
-    {
-        var command = request.Command switch
-        {
-            "service-rules" => "rules", "service-replace" => "replace",
-            "status" or "history" or "statistics" or "connections" or "start" or "stop" or "resolve" => request.Command,
-            _ => null
-        };
-        if (command is null) return new RemoteResponse(false, "Unknown command.");
-        var reply = Handle(new ServiceRequest(command, request.ServiceRules, request.PromptId, request.Allow, Days: request.Days, Search: request.Search));
-        return new RemoteResponse(reply.Ok, reply.Message, reply.Rules?.Advanced.ToList(), reply.Rules, reply.Applications, reply.Prompts, reply.History, reply.Statistics, reply.Connections);
-    });
+        request.Command is "status" or "service-rules" or "service-replace" or "history" or "statistics" or "connections" or "start" or "stop" or "resolve"
+            ? ServicePipe.Remote(Handle(ServicePipe.Local(request)))
+            : new RemoteResponse(false, "Unknown command."));
 
     public void Dispose()
     {
@@ -166,6 +158,17 @@ internal sealed class BackgroundHost : IDisposable
 internal static class ServicePipe
 {
     public const string Name = "ArusLimit.Service.v1";
+
+    /// <summary>
+    /// The pipe's form of a remote request: the service-prefixed commands are the pipe's rules and
+    /// replace, and no token travels.
+    /// </summary>
+    public static ServiceRequest Local(RemoteRequest request) =>
+        new(request.Command switch { "service-rules" => "rules", "service-replace" => "replace", var x => x }, request.ServiceRules, request.PromptId, request.Allow, Days: request.Days, Search: request.Search);
+
+    /// <summary>A pipe reply as a remote response; the advanced rules also travel as Rules.</summary>
+    public static RemoteResponse Remote(ServiceReply reply) =>
+        new(reply.Ok, reply.Message, reply.Rules?.Advanced.ToList(), reply.Rules, reply.Applications, reply.Prompts, reply.History, reply.Statistics, reply.Connections);
 
     public static async Task<ServiceReply> Send(ServiceRequest request, string pipeName = Name)
     {
@@ -249,7 +252,7 @@ internal sealed class ArusLimitService : ServiceBase
 
 internal sealed class ServiceRemoteDialog : Form
 {
-    private readonly DataGridView usersGrid = new() { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, MultiSelect = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, BackgroundColor = UiSurface, BorderStyle = BorderStyle.None };
+    private readonly DataGridView usersGrid = Grid("User", "Role");
     private readonly Label status = new() { Dock = DockStyle.Bottom, Height = 30, ForeColor = UiMuted, TextAlign = ContentAlignment.MiddleLeft };
     private bool busy;
 
@@ -257,8 +260,6 @@ internal sealed class ServiceRemoteDialog : Form
     {
         Text = "ArusLimit — Service Remote"; StartPosition = FormStartPosition.CenterParent; Size = new Size(760, 480);
         BackColor = UiBackground; ForeColor = UiText; Font = new Font("Segoe UI", 10F);
-        usersGrid.DefaultCellStyle = new DataGridViewCellStyle { BackColor = UiSurface, ForeColor = UiText, SelectionBackColor = UiSelection, Font = Font };
-        usersGrid.Columns.Add("User", "User"); usersGrid.Columns.Add("Role", "Role");
         var name = new TextBox { Width = 130, PlaceholderText = "Nama user" };
         var role = new ComboBox { Width = 100, DropDownStyle = ComboBoxStyle.DropDownList };
         role.Items.AddRange(Enum.GetNames<RemoteRole>()); role.SelectedIndex = 0;
@@ -266,37 +267,31 @@ internal sealed class ServiceRemoteDialog : Form
         var port = new NumericUpDown { Minimum = 1024, Maximum = 65535, Value = 48732, Width = 80 };
         var restore = new CheckBox { Text = "Aktif setelah restart", AutoSize = true, Checked = true };
         var userBar = Bar(); userBar.Controls.AddRange([name, role]);
-        Button(userBar, "Buat token", async () =>
+        Button(userBar, "Buat token", () => _ = Run(async () =>
         {
             var reply = await Send(new ServiceRequest("remote-create", User: name.Text.Trim(), Role: Enum.Parse<RemoteRole>(role.Text)));
             if (reply.Token is { } token) { using var dialog = new SecretDialog("Token (salin sekarang; hanya hash disimpan)", token); dialog.ShowDialog(this); }
-        });
-        Button(userBar, "Cabut akses", () => usersGrid.CurrentRow?.Cells[0].Value is string user ? Send(new ServiceRequest("remote-remove", User: user)) : Task.CompletedTask);
+        }));
+        Button(userBar, "Cabut akses", () => { if (usersGrid.CurrentRow?.Cells[0].Value is string user) _ = Run(() => Send(new ServiceRequest("remote-remove", User: user))); });
         var listenerBar = Bar(); listenerBar.Controls.AddRange([address, port, restore]);
-        Button(listenerBar, "Start TLS", async () =>
+        Button(listenerBar, "Start TLS", () => _ = Run(async () =>
         {
             var reply = await Send(new ServiceRequest("remote-start", Address: address.Text.Trim(), Port: (int)port.Value, Restore: restore.Checked));
             if (reply.Fingerprint is { } fingerprint) { using var dialog = new SecretDialog("SHA-256 fingerprint (bagikan melalui kanal tepercaya)", fingerprint); dialog.ShowDialog(this); }
-        });
-        Button(listenerBar, "Stop TLS", () => Send(new ServiceRequest("remote-stop")));
+        }));
+        Button(listenerBar, "Stop TLS", () => _ = Run(() => Send(new ServiceRequest("remote-stop"))));
         Controls.Add(usersGrid); Controls.Add(listenerBar); Controls.Add(userBar); Controls.Add(status);
-        Shown += async (_, _) => await Send(new ServiceRequest("remote-users"));
+        Shown += (_, _) => _ = Run(() => Send(new ServiceRequest("remote-users")));
     }
 
-    private static FlowLayoutPanel Bar() => new() { Dock = DockStyle.Top, Height = 46, WrapContents = false, Padding = new Padding(6, 6, 6, 0), BackColor = UiBackground };
-
-    private void Button(FlowLayoutPanel bar, string title, Func<Task> action)
+    /// <summary>One request at a time; a failure is shown in the status line.</summary>
+    private async Task Run(Func<Task> action)
     {
-        var button = new Button { Text = title, AutoSize = true, MinimumSize = new Size(90, 32), FlatStyle = FlatStyle.Flat, BackColor = UiRaised, ForeColor = UiText };
-        button.Click += async (_, _) =>
-        {
-            if (busy) return;
-            busy = true;
-            try { await action(); }
-            catch (Exception error) { if (!IsDisposed) status.Text = error.Message; }
-            finally { busy = false; }
-        };
-        bar.Controls.Add(button);
+        if (busy) return;
+        busy = true;
+        try { await action(); }
+        catch (Exception error) { if (!IsDisposed) status.Text = error.Message; }
+        finally { busy = false; }
     }
 
     /// <summary>Shows the reply's message and, when it carries them, the service's users.</summary>

@@ -211,7 +211,7 @@ internal sealed class OperationsWindow : Form
     /// order the refresh methods add them. The headers also fix the column indices that later code
     /// uses.
     /// </summary>
-    private static DataGridView Grid(params string[] columns)
+    internal static DataGridView Grid(params string[] columns)
     {
         DataGridView grid = new();
         grid.Dock = DockStyle.Fill;
@@ -331,7 +331,7 @@ internal sealed class OperationsWindow : Form
         return panel;
     }
 
-    private static FlowLayoutPanel Bar()
+    internal static FlowLayoutPanel Bar()
     {
         FlowLayoutPanel bar = new()
         {
@@ -352,7 +352,7 @@ internal sealed class OperationsWindow : Form
     /// is why those methods catch their own exceptions. UseMnemonic is off so an ampersand in a
     /// title is shown as written.
     /// </summary>
-    private static void Button(FlowLayoutPanel bar, string title, Action action, bool primary = false, bool danger = false)
+    internal static void Button(FlowLayoutPanel bar, string title, Action action, bool primary = false, bool danger = false)
     {
         var button = new Button
         {

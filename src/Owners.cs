@@ -150,7 +150,6 @@ internal sealed class OwnerSnapshot
             }
             finally { Native.CloseHandle(token); }
         }
-        catch (Exception error) when (error is EntryPointNotFoundException or DllNotFoundException or ArgumentException) { return null; }
         finally { Native.CloseHandle(process); }
     }
 
@@ -165,7 +164,6 @@ internal sealed class OwnerSnapshot
             var name = new StringBuilder((int)length);
             return Native.GetPackageFamilyName(process, ref length, name) == 0 ? name.ToString() : null;
         }
-        catch (Exception error) when (error is EntryPointNotFoundException or DllNotFoundException) { return null; }
         finally { Native.CloseHandle(process); }
     }
 }

@@ -29,7 +29,7 @@ internal sealed class RateClock
 
 internal sealed class WeightedPool<T>
 {
-    private sealed record Entry(T Item, int Bytes, long Sequence, double Arrival, double Tag);
+    private sealed record Entry(T Item, string Id, int Bytes, long Sequence, double Arrival, double Tag);
     private readonly double bytesPerSecond;
     private readonly Dictionary<string, Queue<Entry>> queues = new();
     private readonly Dictionary<string, double> lastTag = new();
@@ -47,12 +47,12 @@ internal sealed class WeightedPool<T>
         var tag = Math.Max(virtualTime, lastTag.GetValueOrDefault(id)) + (double)bytes / weight;
         lastTag[id] = tag;
         if (!queues.TryGetValue(id, out var queue)) queues.Add(id, queue = new());
-        queue.Enqueue(new(item, bytes, sequence, now, tag));
+        queue.Enqueue(new(item, id, bytes, sequence, now, tag));
         queuedBytes += bytes;
         return true;
     }
 
-    private Entry? Head() => queues.Values.Where(x => x.Count > 0).Select(x => x.Peek())
+    private Entry? Head() => queues.Values.Select(x => x.Peek())
         .OrderBy(x => x.Tag).ThenBy(x => x.Sequence).FirstOrDefault();
 
     private double Ready(Entry entry) => Math.Max(free, entry.Arrival) + entry.Bytes / bytesPerSecond;
@@ -72,8 +72,9 @@ internal sealed class WeightedPool<T>
         free = Ready(head);
         virtualTime = head.Tag;
         queuedBytes -= head.Bytes;
-        foreach (var (id, queue) in queues)
-            if (queue.Count > 0 && ReferenceEquals(queue.Peek(), head)) { queue.Dequeue(); if (queue.Count == 0) queues.Remove(id); break; }
+        var queue = queues[head.Id];
+        queue.Dequeue();
+        if (queue.Count == 0) queues.Remove(head.Id);
         return head.Item;
     }
 

@@ -42,7 +42,7 @@ void RefreshRows(){grid.Rows.Clear();foreach(var rule in rules.OrderBy(x=>x.Prio
 /// and the token isn't forwarded. The reply's Advanced array becomes Rules and the whole rule set
 /// becomes ServiceRules, so local loads always fill basic.
 /// </summary>
-async Task<RemoteResponse> Request(RemoteRequest request){if(!localService)return await RemoteWire.Send(host.Text.Trim(),(int)port.Value,fingerprint.Text,request);var command=request.Command switch{"service-rules"=>"rules","service-replace"=>"replace",var x=>x};var reply=await ServicePipe.Send(new ServiceRequest(command,request.ServiceRules,request.PromptId,request.Allow,Days:request.Days,Search:request.Search));return new(reply.Ok,reply.Message,reply.Rules?.Advanced.ToList(),reply.Rules,reply.Applications,reply.Prompts,reply.History,reply.Statistics,reply.Connections);}
+async Task<RemoteResponse> Request(RemoteRequest request){if(!localService)return await RemoteWire.Send(host.Text.Trim(),(int)port.Value,fingerprint.Text,request);return ServicePipe.Remote(await ServicePipe.Send(ServicePipe.Local(request)));}
 /// <summary>
 /// Rules are attached only to "replace", and basic plus rules (empty basic if null) only to
 /// "service-replace". Days is 7 for statistics and 1 otherwise. A successful reply with rules

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Sockets;
 using LanriLix;
 
@@ -21,10 +20,7 @@ public sealed class OutsideServiceTests : IDisposable
     /// <summary>Starts a stand-in on a free port and returns its origin once it accepts connections.</summary>
     private string Serve(string script)
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = TestSupport.FreePort();
         servers.Add(Process.Start(new ProcessStartInfo("python3", $"{Path.Combine(Root, "stubs", script)} --port {port}") { UseShellExecute = false })!);
         for (var i = 0; i < 50; i++)
         {

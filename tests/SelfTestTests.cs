@@ -8,7 +8,7 @@ public sealed class SelfTestReport
     public SelfTestReport()
     {
         var file = Path.Combine(Path.GetTempPath(), "aruslimit-self-test-" + Guid.NewGuid().ToString("N") + ".txt");
-        ControlCenterTests.OnUiThread(() => SelfTest.Run(file));
+        TestSupport.OnUiThread(() => SelfTest.Run(file));
         foreach (var line in File.ReadAllLines(file).Where(x => !x.StartsWith("TOTAL")))
         {
             var name = line.Substring(5).Split(new[] { ": " }, 2, StringSplitOptions.None)[0];

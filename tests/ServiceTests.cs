@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 
 namespace ArusLimit.Tests;
 
@@ -10,17 +8,10 @@ public sealed class ServiceTests : IDisposable
 
     public void Dispose() => Directory.Delete(folder, true);
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        try { return ((IPEndPoint)listener.LocalEndpoint).Port; } finally { listener.Stop(); }
-    }
-
     [Fact]
     public async Task HostAnswersReplaceStartStatusAndStopThroughThePipe()
     {
-        Environment.SetEnvironmentVariable("WINDIVERT_STUB_PORT", FreePort().ToString());
+        Environment.SetEnvironmentVariable("WINDIVERT_STUB_PORT", TestSupport.FreePort().ToString());
         using var host = new BackgroundHost(Path.Combine(folder, "host"));
         using var stop = new CancellationTokenSource();
         var name = "ArusLimit.Test." + Guid.NewGuid().ToString("N");
@@ -44,7 +35,7 @@ public sealed class ServiceTests : IDisposable
         var lockFile = Path.Combine(folder, "service.lock");
         var start = new ProcessStartInfo("mono-service", $"-l:{lockFile} -n:ArusLimitValidationService {typeof(SelfTest).Assembly.Location} --scm-test-service") { UseShellExecute = false };
         start.EnvironmentVariables["XDG_DATA_HOME"] = folder;
-        start.EnvironmentVariables["WINDIVERT_STUB_PORT"] = FreePort().ToString();
+        start.EnvironmentVariables["WINDIVERT_STUB_PORT"] = TestSupport.FreePort().ToString();
         using (Process.Start(start)!) { }
         try
         {
@@ -57,7 +48,7 @@ public sealed class ServiceTests : IDisposable
             Assert.NotNull(status);
             Assert.StartsWith("Capture active", status!.Message);
             var viewer = IntegrationTest.Send(new ServiceRequest("remote-create", User: "viewer", Role: RemoteRole.Viewer));
-            var port = FreePort();
+            var port = TestSupport.FreePort();
             var remote = IntegrationTest.Send(new ServiceRequest("remote-start", Address: "127.0.0.1", Port: port, Restore: true));
             Assert.True(remote.Ok, remote.Message);
             RemoteResponse Exchange(string command) => RemoteWire.Send("127.0.0.1", port, remote.Fingerprint!, new RemoteRequest(viewer.Token!, command)).GetAwaiter().GetResult();
@@ -65,7 +56,7 @@ public sealed class ServiceTests : IDisposable
             Assert.False(Exchange("stop").Ok);
             // The service host's services are what the self-test's service check reads.
             var report = Path.Combine(folder, "self-test.txt");
-            ControlCenterTests.OnUiThread(() => SelfTest.Run(report));
+            TestSupport.OnUiThread(() => SelfTest.Run(report));
             Assert.Contains("PASS Windows SCM service enumeration and unambiguous service matching", File.ReadAllLines(report));
         }
         finally
