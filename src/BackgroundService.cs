@@ -180,20 +180,27 @@ internal static class ServicePipe
     }
 
     /// <summary>
-    /// Answers one request per connection until cancelled, then returns. Windows would restrict the
-    /// pipe to administrators with a PipeSecurity, which Mono does not support.
+    /// Answers one request per connection until cancelled, then returns. The next instance is made
+    /// before the current one waits: on Unix an instance lets go of the shared listening socket once
+    /// it accepts, and a connection queued there while no other instance held it would be reset. A
+    /// client that reaches the next instance early is accepted when that instance waits. Windows
+    /// would restrict the pipe to administrators with a PipeSecurity, which Mono does not support.
     /// </summary>
     public static async Task Serve(string pipeName, BackgroundHost host, CancellationToken token)
     {
-        while (!token.IsCancellationRequested)
+        NamedPipeServerStream Create() => new(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        var next = Create();
+        while (true)
         {
-            var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            var pipe = next;
+            next = Create();
             try
             {
-                using (token.Register(pipe.Dispose)) await Task.Run(pipe.WaitForConnection);
+                // Both go on cancel: on Unix the wait ends only once no instance holds the listener.
+                using (token.Register(() => { pipe.Dispose(); next.Dispose(); })) await Task.Run(pipe.WaitForConnection);
                 _ = Answer(pipe, host, token);
             }
-            catch (Exception) when (token.IsCancellationRequested) { pipe.Dispose(); return; }
+            catch (Exception) when (token.IsCancellationRequested) { pipe.Dispose(); next.Dispose(); return; }
             catch (IOException) { pipe.Dispose(); }
         }
     }
