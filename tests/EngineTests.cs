@@ -84,8 +84,9 @@ public sealed class EngineTests : IDisposable
         for (var i = 0; i < 30; i++) FeedDownload(960);
         var times = Collect(30, 20000);
         Assert.Equal(30, times.Count);
-        // 29 packets of 1000 IP bytes after the first, at 160 Kbit/s (20,000 bytes a second).
-        var measured = 29 * 1000 * 8 / 1000.0 / (times[29] - times[0]);
+        // 24 packets of 1000 IP bytes after the sixth, at 160 Kbit/s (20,000 bytes a second). The
+        // first ones can wait in the socket before Collect starts reading, so they don't time it.
+        var measured = 24 * 1000 * 8 / 1000.0 / (times[29] - times[5]);
         Assert.InRange(measured / 160, 0.8, 1.2);
         Assert.True(engine.LimitedPackets >= 30);
     }
