@@ -61,7 +61,7 @@ internal sealed class OwnerSnapshot
                 var pid = BitConverter.ToInt32(row, v6 ? 52 : 20);
                 if (state == 2) snapshot.AddListener(new(6, local), pid);
                 else snapshot.connections[new(6, local, remote)] = pid;
-                snapshot.rows.Add((6, local, remote, state is > 0 and < 13 ? States[state] : state.ToString(), pid));
+                snapshot.rows.Add((6, local, state == 2 ? null : remote, state is > 0 and < 13 ? States[state] : state.ToString(), pid));
             }
             foreach (var row in Table(false, family, v6 ? 28 : 12))
             {

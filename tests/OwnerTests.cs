@@ -24,6 +24,7 @@ public sealed class OwnerTests
             Assert.Equal(System.Diagnostics.Process.GetCurrentProcess().Id, identity!.Pid);
             Assert.StartsWith("S-1-", identity.UserSid);
             Assert.True(identity.StartTicks > 0);
+            Assert.Null(lookup.Active().Single(x => x.Protocol == 6 && x.State == "LISTEN" && x.Local.Port == ((IPEndPoint)listener.LocalEndpoint).Port).Remote);
         }
         finally { listener.Stop(); }
     }
