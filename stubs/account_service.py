@@ -2,7 +2,8 @@
 """Stand-in for the LanriLix account and version service (a sign-in service), for runs here.
 
 Serves what AccountClient and DesktopVersion call, in memory:
-  POST /api/auth/desktop/start    {product, challenge} -> {id, code, url, expiresIn}
+  POST /api/auth/desktop/start    {product, challenge} -> {id, code, url, expiresIn}; prints url,
+                                  the approval page, to standard output
   GET  /desktop-login?request=ID  visiting the page approves the request
   POST /api/auth/desktop/claim    {id, verifier} -> {pending: true} until approved, then token and
                                   user once; the verifier's SHA-256 must match the challenge
@@ -75,6 +76,7 @@ class Handler(BaseHTTPRequestHandler):
             with lock:
                 requests[rid] = {"challenge": body["challenge"], "code": code, "approved": False, "expires": time.time() + EXPIRES_IN}
             url = f"http://{self.headers.get('Host')}/desktop-login?request={rid}"
+            print(f"Sign-in approval address: {url}", flush=True)
             return self.reply(200, {"id": rid, "code": code, "url": url, "expiresIn": EXPIRES_IN})
         if path == "/api/auth/desktop/claim":
             with lock:
