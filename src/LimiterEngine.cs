@@ -356,11 +356,11 @@ internal sealed class LimiterEngine : IDisposable
 
     /// <summary>
     /// A successful flush clears the last storage error; a failure records its message and is not
-    /// rethrown.
+    /// rethrown. The quota ledger is saved even when the journal fails.
     /// </summary>
     private void Flush()
     {
-        try { journal?.Flush(); quotas?.Save(); storageError = null; }
+        try { try { journal?.Flush(); } finally { quotas?.Save(); } storageError = null; }
         catch (Exception ex) { storageError = ex.Message; }
     }
 

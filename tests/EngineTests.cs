@@ -107,6 +107,21 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
+    public void QuotaUsageIsSavedWhenTheHistoryCannotBeWritten()
+    {
+        // A file where the history folder belongs makes every journal flush fail.
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "history"), "");
+        var quota = new NetworkRule { Name = "Test quota", Application = self, QuotaMiB = 1, QuotaAction = QuotaAction.Notify };
+        using (var engine = Start([], [quota], new TrafficJournal(Path.Combine(folder, "history"))))
+        {
+            FeedDownload(100);
+            Assert.Single(Collect(1, 3000));
+        }
+        Assert.Equal(140, new QuotaLedger(Path.Combine(folder, "quota.json")).Used(quota, DateTime.Now));
+    }
+
+    [Fact]
     public void AskRuleQueuesAPromptAndPassesOnceAllowed()
     {
         var ask = new NetworkRule { Name = "Test ask", Application = self, Action = RuleAction.Ask };
