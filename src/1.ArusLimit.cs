@@ -305,9 +305,9 @@ internal sealed class MainWindow : Form
             totals.Text = "DL " + FormatRate(latestRates.Values.Sum(x => x.Down)) + "  UL " + FormatRate(latestRates.Values.Sum(x => x.Up));
             queue.Text = $"{engine.LimitedPackets} limit | {engine.BlockedPackets} blok | {engine.QueueCount} antre";
             var storageError = engine.StorageError;
-            // A storage error takes over the status card text, and the detail goes into the
-            // accessible description.
-            if (storageError != null) { status.Text = "Storage error"; status.AccessibleDescription = storageError; }
+            // A storage error takes over the status card text while it lasts, and the detail goes
+            // into the accessible description.
+            if (storageError != null) { status.Text = "Storage error"; status.AccessibleDescription = storageError; } else UpdateStatus();
             queue.AccessibleDescription = $"{engine.CapturedPackets} captured; {engine.UnknownPackets} unknown; WFP {engine.FlowHits} hits/{engine.FlowEvents} events. {engine.FlowError}";
         }
         // Rule limits and access are applied to the tree on every render, so an edit shows up

@@ -22,6 +22,44 @@ public sealed class ControlCenterTests : IDisposable
     }
 
     [Fact]
+    public void MainWindowShowsAStorageErrorOnlyWhileItLasts()
+    {
+        // The window keeps its data under XDG_DATA_HOME here; a file where the history folder
+        // belongs makes the engine's flushes fail until it is removed.
+        var data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+        Environment.SetEnvironmentVariable("WINDIVERT_STUB_PORT", TestSupport.FreePort().ToString());
+        var history = Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "ArusLimit")).FullName, "history");
+        File.WriteAllText(history, "");
+        try
+        {
+            var seen = TestSupport.OnUiThread(() =>
+            {
+                var texts = new List<string>();
+                using var window = new MainWindow(false);
+                IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+                async Task WaitFor(Label label, string text) { for (var i = 0; i < 50 && label.Text != text; i++) await Task.Delay(200); texts.Add(label.Text); }
+                window.Shown += async (_, _) =>
+                {
+                    try
+                    {
+                        All(window).OfType<Button>().Single(x => x.Text == "Mulai limiter").PerformClick();
+                        var status = All(window).OfType<Label>().Single(x => x.Text == "Aktif");
+                        await WaitFor(status, "Storage error");
+                        File.Delete(history);
+                        await WaitFor(status, "Aktif");
+                    }
+                    finally { window.Close(); }
+                };
+                Application.Run(window);
+                return texts;
+            });
+            Assert.Equal(["Storage error", "Aktif"], seen);
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", data); }
+    }
+
+    [Fact]
     public void RuleDialogKeepsAnInvalidRuleOpenAndAcceptsAValidOne()
     {
         var rule = new NetworkRule { Name = "Port", RemotePort = 70000 };
