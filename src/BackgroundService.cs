@@ -66,6 +66,9 @@ internal sealed class BackgroundHost : IDisposable
     private ServiceReply Dispatch(ServiceRequest request)
     {
         var days = Math.Clamp(request.Days, 1, 365);
+        // A capture that stopped on its own is retired, as the desktop does, so that status and
+        // start see it.
+        if (engine?.Fault is { } fault) { engine.Dispose(); engine = null; captureError = fault; }
         switch (request.Command)
         {
             case "status":
