@@ -183,16 +183,16 @@ internal sealed class LimiterEngine : IDisposable
     /// </summary>
     private void Reschedule()
     {
-        var old = queue.UnorderedItems.Select(x => (x.Element, x.Priority.Order)).Concat(pools.Values.SelectMany(x => x.Items())).OrderBy(x => x.Order).ToArray();
+        var held = queue.UnorderedItems.Select(x => (x.Element, x.Priority.Order)).Concat(pools.Values.SelectMany(x => x.Items())).OrderBy(x => x.Order).ToArray();
         queue.Clear();
         pools.Clear();
         priorityQueued = 0;
         queuedBytes = 0;
         clocks.Clear();
         var now = timer.Elapsed.TotalSeconds;
-        foreach (var old_ in old)
+        foreach (var entry in held)
         {
-            var packet = old_.Item1;
+            var packet = entry.Element;
             var decision = Decide(packet.Path, packet.Key, packet.Address.Outbound, packet.Identity, packet.Bytes.Length);
             // Packets with no limit keep due equal to now, so the scheduler sends them on its next
             // pass.
@@ -204,7 +204,7 @@ internal sealed class LimiterEngine : IDisposable
             }
             if (decision.PriorityRule is not null)
             {
-                if (!EnqueuePriority(packet, decision.PriorityRule, old_.Item2, now)) Drop(packet.Path, packet.Key, packet.Address, packet.Bytes.Length, "Queue drop", decision.Name, packet.Identity);
+                if (!EnqueuePriority(packet, decision.PriorityRule, entry.Order, now)) Drop(packet.Path, packet.Key, packet.Address, packet.Bytes.Length, "Queue drop", decision.Name, packet.Identity);
                 continue;
             }
             if (decision.HasLimit && !Reserve(decision, packet.Address.Outbound, packet.Bytes.Length, now, out due))
@@ -214,7 +214,7 @@ internal sealed class LimiterEngine : IDisposable
             }
             // Storing the flag stops SendLoop from applying the quota throttle to this packet a
             // second time.
-            queue.Enqueue(packet with { QuotaThrottled = decision.QuotaThrottled }, (due, old_.Item2));
+            queue.Enqueue(packet with { QuotaThrottled = decision.QuotaThrottled }, (due, entry.Order));
             queuedBytes += packet.Bytes.Length;
         }
         // Wakes the scheduler, because due times and queue heads may all have changed.
@@ -252,15 +252,15 @@ internal sealed class LimiterEngine : IDisposable
             if (decision.Rate <= 0) return true;
             // Quota-throttled packets use a clock id ending in "/quota", keeping their pacing
             // apart from the rule's normal clock.
-            RateClock rule = Clock(decision.QuotaThrottled ? decision.Id + "/quota" : decision.Id);
-            return rule.TryReserve(now, bytes, decision.Rate, out due);
+            RateClock ruleClock = Clock(decision.QuotaThrottled ? decision.Id + "/quota" : decision.Id);
+            return ruleClock.TryReserve(now, bytes, decision.Rate, out due);
         }
         var reserved = new List<RateClock>(decision.ScopedRates.Length + 1);
         if (decision.Rate > 0)
         {
-            RateClock rule = Clock(decision.QuotaThrottled ? decision.Id + "/quota" : decision.Id);
-            due = Math.Max(due, rule.Preview(now, bytes, decision.Rate));
-            reserved.Add(rule);
+            RateClock ruleClock = Clock(decision.QuotaThrottled ? decision.Id + "/quota" : decision.Id);
+            due = Math.Max(due, ruleClock.Preview(now, bytes, decision.Rate));
+            reserved.Add(ruleClock);
         }
         foreach (var scope in decision.ScopedRates)
         {
@@ -268,7 +268,7 @@ internal sealed class LimiterEngine : IDisposable
             due = Math.Max(due, scoped.Preview(now, bytes, scope.Rate));
             reserved.Add(scoped);
         }
-        if (due - now > 30) return false;
+        if (due - now > RateClock.MaxAhead) return false;
         foreach (var clock in reserved) clock.Commit(due);
         return true;
 
@@ -440,7 +440,7 @@ internal sealed class LimiterEngine : IDisposable
                         // The receive buffer is reused for the next packet, so a held packet needs
                         // its own copy.
                         var packetBytes = buffer.AsSpan(0, (int)length).ToArray();
-                        if (queue.Count + priorityQueued < MaxQueuePackets && queuedBytes + (long)length <= MaxQueueBytes && EnqueuePriority(new(packetBytes, address, path, key, flowIdentity, false), decision.PriorityRule, order++, now)) Monitor.Pulse(gate);
+                        if (queue.Count + priorityQueued < MaxQueuePackets && queuedBytes + length <= MaxQueueBytes && EnqueuePriority(new(packetBytes, address, path, key, flowIdentity, false), decision.PriorityRule, order++, now)) Monitor.Pulse(gate);
                         else Drop(path, key, address, (int)length, "Queue drop", decision.Name, flowIdentity);
                         continue;
                     }
@@ -449,7 +449,7 @@ internal sealed class LimiterEngine : IDisposable
                         Interlocked.Increment(ref limited);
                         var now = timer.Elapsed.TotalSeconds;
                         var packetBytes = buffer.AsSpan(0, (int)length).ToArray();
-                        if (queue.Count + priorityQueued >= MaxQueuePackets || queuedBytes + (long)length > MaxQueueBytes || !Reserve(decision, address.Outbound, (int)length, now, out var due))
+                        if (queue.Count + priorityQueued >= MaxQueuePackets || queuedBytes + length > MaxQueueBytes || !Reserve(decision, address.Outbound, (int)length, now, out var due))
                         {
                             Drop(path, key, address, (int)length, "Queue drop", decision.Name, flowIdentity);
                             continue;
@@ -579,7 +579,7 @@ internal sealed class LimiterEngine : IDisposable
         else
         {
             Counter(path).Drop();
-            if (decision.Quota is { } charged_) quotas?.Refund(charged_, charged, length);
+            if (decision.Quota is { } chargedRule) quotas?.Refund(chargedRule, charged, length);
         }
         // The label takes the first that applies: quota throttled, quota exceeded, priority,
         // limited, allowed.
