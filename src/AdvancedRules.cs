@@ -30,10 +30,10 @@ internal sealed class Policy
     private readonly Func<string,IPAddress,bool> domainMatches;
     private (NetworkRule Rule,IpRange Remote,IpRange Local)[] active=[];
     private long activeMinute=long.MinValue;
-    public Policy(IEnumerable<LimitRule> old,IEnumerable<NetworkRule> rules,Func<string,IPAddress,bool>? domainMatches=null)
+    public Policy(IEnumerable<LimitRule> legacy,IEnumerable<NetworkRule> rules,Func<string,IPAddress,bool>? domainMatches=null)
     {
         this.domainMatches=domainMatches??((_,_)=>false);
-        basic=old.ToDictionary(x=>x.Path,StringComparer.OrdinalIgnoreCase);
+        basic=legacy.ToDictionary(x=>x.Path,StringComparer.OrdinalIgnoreCase);
         // Sorting by Priority and then Id decides which rule wins the first-match search in
         // DecideLegacy. Each rule is validated, shallow-copied with `with{}`, and has its address
         // ranges parsed once here.
@@ -74,9 +74,9 @@ internal sealed class Policy
             if(r.Direction==RuleDirection.Download&&outbound||r.Direction==RuleDirection.Upload&&!outbound)continue;
             // Process-scoped rules match only when both the PID and the start ticks match, so a
             // new process that reuses the PID does not match.
-            bool protected0=r.Scope is TrafficScope.Process or TrafficScope.Connection;
+            bool processScoped=r.Scope is TrafficScope.Process or TrafficScope.Connection;
             bool sameProcess=identity!=null&&identity.Pid==r.ProcessId&&identity.StartTicks==r.ProcessStartTicks;
-            if(protected0&&!sameProcess)continue;
+            if(processScoped&&!sameProcess)continue;
             if(r.Scope==TrafficScope.Connection)
             {
                 // 6 and 17 are the IP protocol numbers for TCP and UDP. Any protocol other than
