@@ -269,7 +269,7 @@ internal sealed class MainWindow : Form
                 // connections.
                 HierarchySnapshot current = captured?.Hierarchy() ?? new HierarchySnapshot(
                     Array.Empty<ConnectionTraffic>(), Array.Empty<ProcessTraffic>(), OwnerSnapshot.Read(false, false).Active(),
-                    new Dictionary<string,(long Packets,long Bytes,long Dropped)>(StringComparer.OrdinalIgnoreCase));
+                    new Dictionary<string,(long Download,long Upload,long Dropped)>(StringComparer.OrdinalIgnoreCase));
                 return (running, current);
             });
             (ProcessIdentity[] running, HierarchySnapshot current) = await captureTask;
@@ -463,7 +463,7 @@ internal sealed class MainWindow : Form
             searchCollapsed.Clear();
             // Collapsing during a search marks both application and process nodes, because an open
             // application would otherwise still show its processes.
-            if (!open) foreach (var process in tree.Roots) { searchCollapsed.Add(process.Id); foreach (var connection in process.Children) searchCollapsed.Add(connection.Id); }
+            if (!open) foreach (var application in tree.Roots) { searchCollapsed.Add(application.Id); foreach (var process in application.Children) searchCollapsed.Add(process.Id); }
         }
         else { expandAll = open; expanded.Clear(); }
         RenderRows();
@@ -650,10 +650,10 @@ internal sealed class MainWindow : Form
         }
         // Refreshes every endpoint's host from PeerNames with the second argument false. Only the
         // rows near the top of the view are asked with true, at the end of this method.
-        foreach (var process in tree.Roots)
-            foreach (var connection in process.Children)
-                foreach (var endpoint in connection.Children)
-                    if (endpoint.Connection is { RemotePort: > 0 } details) endpoint.Host = peerNames.Get(details.RemoteAddress, false);
+        foreach (var application in tree.Roots)
+            foreach (var process in application.Children)
+                foreach (var connection in process.Children)
+                    if (connection.Connection is { RemotePort: > 0 } details) connection.Host = peerNames.Get(details.RemoteAddress, false);
 
         foreach (var root in SortNodes(tree.Roots)) Add(root,false,false);
         // Changing CurrentCell and RowCount below raises SelectionChanged. The flag stops
@@ -830,7 +830,7 @@ internal sealed class MainWindow : Form
             {
                 string current=Environment.ProcessPath!;
                 var running=new List<ProcessIdentity>();var usage=new List<ProcessTraffic>();var active=new List<ConnectionTraffic>();
-                var appCounters=new Dictionary<string,(long Packets,long Bytes,long Dropped)>(StringComparer.OrdinalIgnoreCase);
+                var appCounters=new Dictionary<string,(long Download,long Upload,long Dropped)>(StringComparer.OrdinalIgnoreCase);
                 // 100 processes with 500 loopback connections each, all fed through one hand-built
                 // snapshot.
                 for(int p=0;p<100;p++)
@@ -846,7 +846,7 @@ internal sealed class MainWindow : Form
                         active.Add(new ConnectionTraffic(path,6,"127.0.0.1",10000+c,"127.0.0.1",20000+c,sent,received,0,DateTime.Now,pid,1,true));
                     }
                     usage.Add(new ProcessTraffic(path,pid,1,sentApp,receivedApp,0));
-                    var current2=appCounters.GetValueOrDefault(path);appCounters[path]=(current2.Packets+sentApp,current2.Bytes+receivedApp,0);
+                    var counters=appCounters.GetValueOrDefault(path);appCounters[path]=(counters.Download+sentApp,counters.Upload+receivedApp,0);
                 }
                 // The snapshot has no OS active-connection list. All connections come from the
                 // traffic list.
