@@ -27,17 +27,17 @@ sealed class TrafficTree
             n.Download=p.Download; n.Upload=p.Upload; n.Dropped=p.Dropped;
             var old=processPrevious.GetValueOrDefault(p.Key); (n.DownRate,n.UpRate)=Rates(p.Download,p.Upload,old,seconds);
         }
-        foreach(var q in snapshot.Connections)
+        foreach(var connection in snapshot.Connections)
         {
-            var n=Conn(q.Application,q.Key,apps,procs,conns); n.Download=q.Download; n.Upload=q.Upload; n.Dropped=q.Dropped; n.Outbound=q.InitiatedOutbound;
-            var old=connectionPrevious.GetValueOrDefault(q.Key); (n.DownRate,n.UpRate)=Rates(q.Download,q.Upload,old,seconds);
+            var n=Conn(connection.Application,connection.Key,apps,procs,conns); n.Download=connection.Download; n.Upload=connection.Upload; n.Dropped=connection.Dropped; n.Outbound=connection.InitiatedOutbound;
+            var old=connectionPrevious.GetValueOrDefault(connection.Key); (n.DownRate,n.UpRate)=Rates(connection.Download,connection.Upload,old,seconds);
         }
-        foreach(var a in snapshot.Active)
+        foreach(var active in snapshot.Active)
         {
-            string path=a.Owner.Path??"(unknown)"; var owner=TrafficProcessKey.Create(path,a.Owner.Pid,a.Owner.StartTicks);
-            var key=new TrafficConnectionKey(owner,a.Protocol,a.Local.Address.ToString(),a.Local.Port,a.Remote?.Address.ToString()??"",a.Remote?.Port??0);
+            string path=active.Owner.Path??"(unknown)"; var owner=TrafficProcessKey.Create(path,active.Owner.Pid,active.Owner.StartTicks);
+            var key=new TrafficConnectionKey(owner,active.Protocol,active.Local.Address.ToString(),active.Local.Port,active.Remote?.Address.ToString()??"",active.Remote?.Port??0);
             var n=Conn(path,key,apps,procs,conns);
-            if(!n.Active||n.State=="Observed TCP") n.State=a.State; n.Active=true; n.Outbound??=a.InitiatedOutbound??a.Owner.InitiatedOutbound; Proc(path,owner,apps,procs).Running=true;
+            if(!n.Active||n.State=="Observed TCP") n.State=active.State; n.Active=true; n.Outbound??=active.InitiatedOutbound??active.Owner.InitiatedOutbound; Proc(path,owner,apps,procs).Running=true;
         }
         foreach(var proc in procs.Values) { proc.Count=proc.Children.Count(c=>c.Active&&c.Connection is {RemotePort:>0}); proc.Active=proc.Count>0||proc.DownRate>0||proc.UpRate>0; proc.State=proc.Running?"Running":"Exited / recent"; }
         foreach(var app in snapshot.Applications)
@@ -49,7 +49,7 @@ sealed class TrafficTree
         Roots=[..apps.Values];
         processPrevious.Clear(); connectionPrevious.Clear(); applicationPrevious.Clear();
         foreach(var p in snapshot.Processes) processPrevious[p.Key]=(p.Download,p.Upload);
-        foreach(var p in snapshot.Connections) connectionPrevious[p.Key]=(p.Download,p.Upload);
+        foreach(var connection in snapshot.Connections) connectionPrevious[connection.Key]=(connection.Download,connection.Upload);
         foreach(var app in snapshot.Applications) applicationPrevious[app.Key]=(app.Value.Download,app.Value.Upload);
         lastSample=measured?now:0;
     }
