@@ -81,7 +81,7 @@ internal sealed class TrafficJournal {
                 if (pending.Count >= 100_000) throw new InvalidOperationException("Traffic history buffer full; new connection rows dropped.");
                 // Protocol number 6 is TCP; every other value is labelled UDP. IPEndPoint text
                 // gives "addr:port", with IPv6 addresses bracketed.
-                row = new(bucket, app, key.Protocol == 6 ? "TCP" : "UDP", new IPEndPoint(key.Local.Address, (int)key.Local.Port).ToString(), new IPEndPoint(key.Remote.Address, (int)key.Remote.Port).ToString(), decision, rule, 0, 0, 0, 0);
+                row = new(bucket, app, key.Protocol == 6 ? "TCP" : "UDP", new IPEndPoint(key.Local.Address, key.Local.Port).ToString(), new IPEndPoint(key.Remote.Address, key.Remote.Port).ToString(), decision, rule, 0, 0, 0, 0);
             }
             // Bytes count only when forwarded, and direction picks the column; packets always
             // count. E.g. an inbound forwarded 1500-byte packet adds 1500 to Download and 1 to
