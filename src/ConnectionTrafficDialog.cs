@@ -50,7 +50,7 @@ internal sealed class ConnectionTrafficDialog: Form
         (double DL,double UL) Rate(ConnectionTraffic row){if(last==0||seconds<=0||!previous.TryGetValue(Key(row),out var old))return(0,0);return(Math.Max(0,row.Download-old.Download)*.008/seconds,Math.Max(0,row.Upload-old.Upload)*.008/seconds);}
         // A tracked connection that has vanished still adds a zero point, so the chart keeps
         // moving.
-        if(tracked is {} k){ var point=dictionary.TryGetValue(k,out var r)?Rate(r):(0,0); chart.Add(point.Item1,point.Item2);}
+        if(tracked is {} k){ var point=dictionary.TryGetValue(k,out var r)?Rate(r):(0,0); chart.Add(point.DL,point.UL);}
         // Rows.Clear drops the selection, so its key is saved here and reselected below; with
         // nothing selected, the tracked connection is reselected instead.
         var keep=Selected() is {} selected?Key(selected):tracked;
@@ -63,7 +63,7 @@ internal sealed class ConnectionTrafficDialog: Form
             foreach (var row in rows.Where(x=>$"{x.Application} {x.LocalAddress}:{x.LocalPort} {x.RemoteAddress}:{x.RemotePort}".Contains(search.Text,StringComparison.OrdinalIgnoreCase)))
             {
                 var rate=Rate(row);
-                var index=grid.Rows.Add(row.Application,row.Protocol==6?"TCP":"UDP",$"{row.LocalAddress}:{row.LocalPort}",$"{row.RemoteAddress}:{row.RemotePort}",RateUnits.Format(rate.Item1),RateUnits.Format(rate.Item2),row.Download,row.Upload,row.Dropped,row.LastSeen.ToString("HH:mm:ss"));
+                var index=grid.Rows.Add(row.Application,row.Protocol==6?"TCP":"UDP",$"{row.LocalAddress}:{row.LocalPort}",$"{row.RemoteAddress}:{row.RemotePort}",RateUnits.Format(rate.DL),RateUnits.Format(rate.UL),row.Download,row.Upload,row.Dropped,row.LastSeen.ToString("HH:mm:ss"));
                 grid.Rows[index].Tag=row; if(keep is {} current && current==Key(row))grid.CurrentCell=grid.Rows[index].Cells[0];
             }
         }
