@@ -52,21 +52,20 @@ internal static class LiveTest
 
             // Measured with no rules, so the limited run below has a reference speed.
             var baseline = Download(curl, 32 * 1024, Line);
-            // Read yields a tuple whose Item1 is used here as received IP bytes; a missing counter
-            // counts as zero.
+            // Read's Download is used here as received IP bytes; a missing counter counts as zero.
             var before = engine.Counters.GetValueOrDefault(curl)?.Read() ?? (0, 0, 0);
-            var passedBefore = engine.LimitedPackets;
+            var limitedBefore = engine.LimitedPackets;
             engine.UpdateRules([new LimitRule(curl, 32, 0, true)]);
             var limited = Download(curl, 32 * 1024, Line);
             var after = engine.Counters.GetValueOrDefault(curl)?.Read() ?? (0, 0, 0);
 
             Line($"Baseline={baseline:F2} kbps; limited={limited:F2} kbps; target={32:F2} kbps");
-            Line($"Captured={engine.CapturedPackets}; unknown={engine.UnknownPackets}; impostor={engine.ImpostorPackets}; errors={engine.Errors}; limited={engine.LimitedPackets - passedBefore}; delivered IP bytes={after.Item1 - before.Item1}");
+            Line($"Captured={engine.CapturedPackets}; unknown={engine.UnknownPackets}; impostor={engine.ImpostorPackets}; errors={engine.Errors}; limited={engine.LimitedPackets - limitedBefore}; delivered IP bytes={after.Download - before.Download}");
             // The baseline must exceed 48 kbps, which is 1.5 times the 32 kbps target, so that a
             // limited result stands out. The limited speed may overshoot the target by at most 10
             // percent (35.2 kbps). Limited packets and delivered bytes must both have grown, with
             // no engine fault.
-            var downloadPassed = baseline > 48 && limited <= 35.2 && engine.LimitedPackets > passedBefore && after.Item1 > before.Item1 && engine.Fault == null;
+            var downloadPassed = baseline > 48 && limited <= 35.2 && engine.LimitedPackets > limitedBefore && after.Download > before.Download && engine.Fault == null;
             Line(downloadPassed ? "PASS live HTTPS download limit" : "FAIL or inconclusive live HTTPS download limit");
 
             var oneKbDownload = CheckOneKbps(engine, curl, false, Line);
@@ -294,7 +293,7 @@ internal static class LiveTest
         // gets 1 kbps.
         engine.UpdateRules([new LimitRule(curl, outbound ? 0 : 1, outbound ? 1 : 0, true)]);
         var before = engine.Counters.GetValueOrDefault(curl)?.Read() ?? (0, 0, 0);
-        var blockedBefore = engine.LimitedPackets;
+        var limitedBefore = engine.LimitedPackets;
         var start = new ProcessStartInfo(curl) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var argument in new[] { "--http1.1", "--silent", "--show-error", "--max-time", "15", "--output", "NUL", $"https://speed.cloudflare.com/__down?bytes=32768&nonce={Guid.NewGuid():N}" })
         {
@@ -313,15 +312,15 @@ internal static class LiveTest
         }
         var seconds = stopwatch.Elapsed.TotalSeconds;
         var after = engine.Counters.GetValueOrDefault(curl)?.Read() ?? (0, 0, 0);
-        // Item2 counts sent IP bytes and Item1 counts received ones, so only the limited direction
-        // is measured.
-        var bytes = outbound ? after.Item2 - before.Item2 : after.Item1 - before.Item1;
+        // Upload counts sent IP bytes and Download counts received ones, so only the limited
+        // direction is measured.
+        var bytes = outbound ? after.Upload - before.Upload : after.Download - before.Download;
         var nearestKbps = bytes * 8d / 1000 / seconds;
         // Passing needs at least 10 s elapsed, some bytes moved, a rate of at most 1.05 kbps and
         // new limited packets. Both exit 0 and exit 28, curl's timeout code, are accepted because
         // the transfer is expected to be cut off.
         var passed = seconds >= 10 && bytes > 0 && nearestKbps <= 1.05
-            && engine.LimitedPackets > blockedBefore && engine.Fault == null
+            && engine.LimitedPackets > limitedBefore && engine.Fault == null
             && (process.ExitCode == 0 || process.ExitCode == 28);
         log($"{(passed ? "PASS" : "FAIL or inconclusive")} 1 kbps {(outbound ? "upload" : "download")}: {bytes} IP bytes / {seconds:F3}s = {nearestKbps:F3} kbps; curl exit={process.ExitCode}; errors={engine.Errors}");
         if (!passed)
