@@ -88,9 +88,9 @@ internal static class IntegrationTest
         {
             // The fixed fixture address must resolve to text containing both "(GB)" and "London",
             // or the result is reported as unexpected.
-            var contact = NetworkTools.GeoIp(database, IPAddress.Parse("81.2.69.142"));
-            Require(contact.Contains("(GB)") && contact.Contains("London"), "Unexpected MaxMind City fixture result: " + contact);
-            File.WriteAllText(file, "PASS MaxMind City test fixture 81.2.69.142: " + contact);
+            var location = NetworkTools.GeoIp(database, IPAddress.Parse("81.2.69.142"));
+            Require(location.Contains("(GB)") && location.Contains("London"), "Unexpected MaxMind City fixture result: " + location);
+            File.WriteAllText(file, "PASS MaxMind City test fixture 81.2.69.142: " + location);
             return 0;
         }
         catch (Exception exception)
