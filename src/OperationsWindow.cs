@@ -333,7 +333,7 @@ internal sealed class OperationsWindow : Form
 
     internal static FlowLayoutPanel Bar()
     {
-        FlowLayoutPanel bar = new()
+        return new FlowLayoutPanel
         {
             Dock = DockStyle.Top,
             Height = 52,
@@ -343,7 +343,6 @@ internal sealed class OperationsWindow : Form
             BackColor = UiBackground,
             Margin = Padding.Empty
         };
-        return bar;
     }
 
     /// <summary>
